@@ -1,0 +1,3 @@
+namespace ZenviVel.Audio;
+
+public record VirtualAudioRoute(string RenderId, string CaptureId, string CaptureName);

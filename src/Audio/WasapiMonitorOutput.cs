@@ -1,0 +1,90 @@
+using ZenviVel;
+namespace ZenviVel.Audio;
+internal sealed class WasapiMonitorOutput : IAudioMonitorOutput, IDisposable
+{
+    private NAudio.CoreAudioApi.MMDevice? device;
+    private NAudio.Wave.WasapiOut? playback;
+    private readonly ElasticOutput stream; private readonly NAudio.Wave.WaveFormat mixFormat;
+    private readonly MonitorStartupSignal startup;
+    private volatile bool started;
+    private bool disposed; private int expectedStops;
+    public WasapiMonitorOutput(Func<bool> allowed, int latency, Action<Exception> failed)
+    {
+        try
+        {
+            using var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
+            device = SelectPhysicalOutput(enumerator);
+            mixFormat = device.AudioClient.MixFormat;
+            stream = new(mixFormat, allowed);
+            playback = new(device, NAudio.CoreAudioApi.AudioClientShareMode.Shared, true, latency);
+            startup = new(stream); playback.Init(NAudio.Wave.WaveExtensionMethods.ToWaveProvider(startup));
+            playback.PlaybackStopped += (_, e) =>
+            {
+                if (Volatile.Read(ref disposed)) return;
+                if (e.Exception is null)
+                {
+                    int expected;
+                    do expected = Volatile.Read(ref expectedStops);
+                    while (expected != 0 && Interlocked.CompareExchange(ref expectedStops, expected - 1, expected) != expected);
+                    if (expected > 0) return;
+                }
+                Exception error = e.Exception ?? new IOException("Test playback stopped unexpectedly.");
+                startup.Fail(error);
+                if (!Volatile.Read(ref disposed) && started) failed(error);
+            };
+        }
+        catch { Dispose(); throw; }
+    }
+    private static NAudio.CoreAudioApi.MMDevice SelectPhysicalOutput(
+        NAudio.CoreAudioApi.MMDeviceEnumerator enumerator)
+    {
+        NAudio.CoreAudioApi.MMDevice? device = null;
+        try
+        {
+            device = enumerator.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render,
+                NAudio.CoreAudioApi.Role.Multimedia);
+            if (AudioDeviceDiscovery.IsVirtual(AudioDeviceDiscovery.Describe(device)))
+            {
+                device.Dispose(); device = null;
+                var fallback = AudioDeviceDiscovery.Probe().Endpoints.FirstOrDefault(endpoint =>
+                    endpoint.Direction == "render" && endpoint.State == "Active" &&
+                    !AudioDeviceDiscovery.IsVirtual(endpoint));
+                if (fallback is null)
+                    throw new InvalidOperationException(
+                        "Connect physical headphones or speakers to use Test Mode.");
+                device = enumerator.GetDevice(fallback.Id);
+            }
+            if (device.State != NAudio.CoreAudioApi.DeviceState.Active ||
+                device.DataFlow != NAudio.CoreAudioApi.DataFlow.Render ||
+                AudioDeviceDiscovery.IsVirtual(AudioDeviceDiscovery.Describe(device)))
+                throw new InvalidOperationException(
+                    "Connect physical headphones or speakers to use Test Mode.");
+            return device;
+        }
+        catch { device?.Dispose(); throw; }
+    }
+    public bool CanReuse
+    {
+        get
+        {
+            if (disposed || device?.State != NAudio.CoreAudioApi.DeviceState.Active) return false;
+            using var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
+            using var selected = SelectPhysicalOutput(enumerator);
+            return selected.ID == device.ID &&
+                   mixFormat.Equals(selected.AudioClient.MixFormat);
+        }
+    }
+    public void Start() { started = false; startup.Reset(); playback!.Play(); startup.WaitForStart();
+        if (playback.PlaybackState != NAudio.Wave.PlaybackState.Playing)
+            throw new IOException("Test playback stopped during startup.");
+        started = true; }
+    public void Stop() { started = false;
+        if (playback?.PlaybackState is NAudio.Wave.PlaybackState.Playing
+            or NAudio.Wave.PlaybackState.Paused)
+        { Interlocked.Increment(ref expectedStops); playback.Stop(); } stream.Clear(); }
+    public void Add(float[] samples) => stream.Add(samples); public void Clear() => stream.Clear();
+    public void Dispose()
+    { if (disposed) return; Volatile.Write(ref disposed, true);
+        try { playback?.Stop(); } catch { }
+        try { playback?.Dispose(); } finally { device?.Dispose(); startup?.Dispose(); playback = null; device = null; } }
+}
