@@ -44,7 +44,7 @@ internal static class AudioDeviceDiscovery
             : !ValidContainer(render.ContainerId) || !ValidContainer(capture.ContainerId) ||
               Guid.Parse(render.ContainerId) == Guid.Parse(capture.ContainerId);
     }
-    internal static AudioSetupProbe Analyze(IReadOnlyList<AudioEndpointInfo> endpoints, string? defaultCaptureId)
+    internal static AudioSetupProbe Analyze(IReadOnlyList<AudioEndpointInfo> endpoints, string? defaultCaptureId = null)
     {
         var microphones = endpoints
             .Where(e => e.Direction == "capture" && Active(e) && !IsVirtual(e))

@@ -1,0 +1,10 @@
+namespace ZenviVel.Audio;
+
+internal interface IAudioMonitorOutput : IDisposable
+{
+    bool CanReuse { get; }
+    void Start();
+    void Stop();
+    void Add(float[] samples);
+    void Clear();
+}

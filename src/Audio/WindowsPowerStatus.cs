@@ -1,0 +1,6 @@
+namespace ZenviVel.Audio;
+
+internal sealed class WindowsPowerStatus
+{
+    public bool BatterySaverEnabled => throw new NotImplementedException();
+}
