@@ -18,12 +18,21 @@ internal static class AudioDeviceDiscovery
     private static readonly PropertyKey ContainerKey = new(new Guid("8c7ed206-3f8a-4827-b3ab-ae9e1faefc6c"), 2);
     private static bool Equal(string a, string b) => string.Equals(a.Trim(), b, StringComparison.OrdinalIgnoreCase);
     private static string Property(MMDevice device, PropertyKey key) { try { return device.Properties[key]?.Value?.ToString()?.Trim() ?? ""; } catch { return ""; } }
-    internal static AudioEndpointInfo Describe(MMDevice device) => new(device.ID, device.FriendlyName,
-        device.DataFlow == DataFlow.Capture ? "capture" : "render", device.State.ToString(),
-        Property(device, PropertyKeys.PKEY_Device_DeviceDesc),
-        Property(device, PropertyKeys.PKEY_DeviceInterface_FriendlyName),
-        Property(device, PropertyKeys.PKEY_Device_ControllerDeviceId),
-        Property(device, ContainerKey));
+    private static T? TryRead<T>(Func<T> read) where T : struct { try { return read(); } catch { return null; } }
+    internal static AudioEndpointInfo Describe(MMDevice device)
+    {
+        var endpoint = new AudioEndpointInfo(device.ID, device.FriendlyName,
+            device.DataFlow == DataFlow.Capture ? "capture" : "render", device.State.ToString(),
+            Property(device, PropertyKeys.PKEY_Device_DeviceDesc),
+            Property(device, PropertyKeys.PKEY_DeviceInterface_FriendlyName),
+            Property(device, PropertyKeys.PKEY_Device_ControllerDeviceId),
+            Property(device, ContainerKey));
+        return device.State != DeviceState.Active ? endpoint : endpoint with
+        {
+            Muted = TryRead(() => device.AudioEndpointVolume.Mute),
+            VolumeScalar = TryRead(() => device.AudioEndpointVolume.MasterVolumeLevelScalar)
+        };
+    }
     internal static bool IsVirtual(AudioEndpointInfo endpoint) =>
         endpoint.AdapterName.Contains("VB-Audio", StringComparison.OrdinalIgnoreCase) ||
         endpoint.AdapterName.Contains("Voicemeeter", StringComparison.OrdinalIgnoreCase) ||
