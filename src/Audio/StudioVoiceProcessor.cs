@@ -2,8 +2,13 @@ using System;
 
 namespace ZenviVel.Audio;
 
-/// <summary>Rumble filter, warmth shelf, 500 Hz body cut, presence shelf, compressor and final protection limiter.</summary>
-internal sealed class StudioVoiceProcessor
+/// <summary>Tone and dynamics of a Studio Voice profile; the defaults are the original Studio settings.</summary>
+internal sealed record StudioVoiceSettings(double RumbleHz = 70.0, double WarmthDb = 0.342, double BodyDb = -1.3075,
+    double PresenceDb = 2.092, double GainDb = StudioVoiceProcessor.ProfileGainDb, double ThresholdDb = -18.0,
+    double Ratio = 2.0, double MakeupDb = 2.0, double? DeEssDb = null);
+
+/// <summary>Rumble filter, warmth shelf, 500 Hz body cut, presence shelf, optional de-esser, compressor and final protection limiter.</summary>
+internal sealed class StudioVoiceProcessor(StudioVoiceSettings settings)
 {
     internal const double ProfileGainDb = 1.17;
     internal const double ProfileColorX = -0.057;
@@ -11,20 +16,21 @@ internal sealed class StudioVoiceProcessor
     internal const double Ceiling = 0.8912509381337456;
     private const double SampleRate = 48_000.0;
     private const double FadeStep = 1.0 / (SampleRate * 0.020);
-    private const double ThresholdDb = -18.0;
-    private const double Ratio = 2.0;
     private const double KneeDb = 6.0;
-    private const double MakeupDb = 2.0;
     private static readonly double Attack = Math.Exp(-1.0 / (SampleRate * 0.010));
     private static readonly double Release = Math.Exp(-1.0 / (SampleRate * 0.050));
-    private static readonly double InputGain = Math.Pow(10.0, ProfileGainDb / 20.0);
-    private static readonly double Makeup = Math.Pow(10.0, MakeupDb / 20.0);
+    private static readonly double SibilanceSplit = 1.0 - Math.Exp(-2.0 * Math.PI * 4_500.0 / SampleRate);
+    private readonly double inputGain = Math.Pow(10.0, settings.GainDb / 20.0);
+    private readonly double makeup = Math.Pow(10.0, settings.MakeupDb / 20.0);
+    private readonly double sibilanceLimit = Math.Pow(10.0, settings.DeEssDb.GetValueOrDefault() / 20.0);
 
-    private readonly Biquad rumble = Biquad.HighPass(70.0, Math.Sqrt(0.5));
-    private readonly Biquad warmth = Biquad.Shelf(160.0, 0.342, high: false);
-    private readonly Biquad body = Biquad.Peak(500.0, 0.8, -1.3075);
-    private readonly Biquad clarity = Biquad.Shelf(3_500.0, 2.092, high: true);
+    private readonly Biquad rumble = Biquad.HighPass(settings.RumbleHz, Math.Sqrt(0.5));
+    private readonly Biquad warmth = Biquad.Shelf(160.0, settings.WarmthDb, high: false);
+    private readonly Biquad body = Biquad.Peak(500.0, 0.8, settings.BodyDb);
+    private readonly Biquad clarity = Biquad.Shelf(3_500.0, settings.PresenceDb, high: true);
     private double envelope;
+    private double sibilanceLow;
+    private double sibilanceEnvelope;
     private double blend;
     private double compressorGain = 1.0;
     private double targetGain = 1.0;
@@ -48,19 +54,30 @@ internal sealed class StudioVoiceProcessor
         if (!enabled && blend == 0.0) Reset();
     }
 
+    public bool Idle => blend == 0.0;
+
     public void Reset()
     {
         rumble.Reset(); warmth.Reset(); body.Reset(); clarity.Reset();
-        envelope = blend = 0.0; compressorGain = targetGain = limiterGain = 1.0; controlSample = 0;
+        envelope = blend = sibilanceLow = sibilanceEnvelope = 0.0; compressorGain = targetGain = limiterGain = 1.0; controlSample = 0;
     }
 
     private double Stage(double input)
     {
-        double value = clarity.Apply(body.Apply(warmth.Apply(rumble.Apply(input)))) * InputGain;
+        double value = DeEss(clarity.Apply(body.Apply(warmth.Apply(rumble.Apply(input))))) * inputGain;
         double level = Math.Abs(value);
         double coefficient = level > envelope ? Attack : Release;
         envelope = coefficient * envelope + (1.0 - coefficient) * level;
         return value;
+    }
+
+    private double DeEss(double value)
+    {
+        if (settings.DeEssDb is null) return value;
+        sibilanceLow += SibilanceSplit * (value - sibilanceLow);
+        double high = value - sibilanceLow, level = Math.Abs(high);
+        sibilanceEnvelope = level > sibilanceEnvelope ? level : Release * sibilanceEnvelope + (1.0 - Release) * level;
+        return value - high * Math.Max(0.0, 1.0 - sibilanceLimit / Math.Max(sibilanceEnvelope, 1.0e-12));
     }
 
     private double StudioCompress(double value)
@@ -68,15 +85,15 @@ internal sealed class StudioVoiceProcessor
         if (controlSample++ % 16 == 0)
         {
             double level = 20.0 * Math.Log10(Math.Max(envelope, 1.0e-12));
-            double overshoot = level - ThresholdDb;
+            double overshoot = level - settings.ThresholdDb;
             double reductionDb = overshoot <= -KneeDb * 0.5 ? 0.0
-                : overshoot >= KneeDb * 0.5 ? overshoot * (1.0 - 1.0 / Ratio)
-                : (1.0 - 1.0 / Ratio) * Math.Pow(overshoot + KneeDb * 0.5, 2.0) / (2.0 * KneeDb);
+                : overshoot >= KneeDb * 0.5 ? overshoot * (1.0 - 1.0 / settings.Ratio)
+                : (1.0 - 1.0 / settings.Ratio) * Math.Pow(overshoot + KneeDb * 0.5, 2.0) / (2.0 * KneeDb);
             targetGain = Math.Pow(10.0, -reductionDb / 20.0);
         }
         double slope = targetGain < compressorGain ? Attack : Release;
         compressorGain = slope * compressorGain + (1.0 - slope) * targetGain;
-        return value * compressorGain * Makeup;
+        return value * compressorGain * makeup;
     }
 
     private double Protect(double value)
