@@ -1,5 +1,6 @@
 namespace ZenviVel.Audio;
 
+/// <summary>Test Mode playback that HotAudioMonitor starts, stops and keeps ready.</summary>
 internal interface IAudioMonitorOutput : IDisposable
 {
     bool CanReuse { get; }
