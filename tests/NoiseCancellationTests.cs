@@ -10,8 +10,9 @@ public sealed class NoiseCancellationTests : IDisposable
 
     public void Dispose() => Directory.Delete(directory, true);
 
-    // A DPDFNet stand-in: spectrum times state, so it is the identity only when the metadata start values (1, 1) are laid in.
-    private void WriteModel(string file)
+    // A DPDFNet stand-in: spectrum times state, so it is the identity only when the metadata start values (1, 1) are laid in;
+    // with a fixed answer it returns that spectrum whatever it is given.
+    private void WriteModel(string file, float[]? answer = null)
     {
         static ValueInfoProto Value(string name, params long[] dims)
         {
@@ -30,7 +31,10 @@ public sealed class NoiseCancellationTests : IDisposable
                 Output = { Value("spec_e", 1, 1, 481, 2), Value("state_out", 2) },
                 Node =
                 {
-                    new NodeProto { OpType = "Mul", Input = { "spec", "state" }, Output = { "spec_e" } },
+                    answer is null
+                        ? new NodeProto { OpType = "Mul", Input = { "spec", "state" }, Output = { "spec_e" } }
+                        : new NodeProto { OpType = "Constant", Output = { "spec_e" }, Attribute = { new AttributeProto { Name = "value",
+                            Type = AttributeProto.Types.AttributeType.Tensor, T = new() { DataType = (int)TensorProto.Types.DataType.Float, Dims = { 1, 1, 481, 2 }, FloatData = { answer } } } } },
                     new NodeProto { OpType = "Identity", Input = { "state" }, Output = { "state_out" } },
                 },
             },
@@ -43,9 +47,12 @@ public sealed class NoiseCancellationTests : IDisposable
     }
 
     [Fact]
-    public void ProcessReturnsTheInputOneHopLaterAndResetStartsAfresh()
+    public void ProcessReturnsTheInputOneHopLaterAndScalesTheAnswerBackAndResetStartsAfresh()
     {
         WriteModel(Quality);
+        var answer = new float[962];
+        answer[0] = 960;
+        WriteModel("dpdfnet2_48khz_hr.onnx", answer);
         using var models = new DpdfModelSet(directory);
         var model = models.Get(false);
         var random = new Random(5);
@@ -64,6 +71,14 @@ public sealed class NoiseCancellationTests : IDisposable
         for (int hop = 0; hop < hops.Length; hop++)
         {
             for (int i = 0; i < 480; i++) Assert.Equal(first[hop][i], again[hop][i], 1e-6f);
+        }
+
+        var fixedAnswer = models.Get(true);
+        var overlap = new float[480];
+        for (int hop = 0; hop < 3; hop++)
+        {
+            fixedAnswer.Process(hops[hop], overlap);
+            if (hop > 0) Assert.All(overlap, sample => Assert.InRange(sample, 1f, 1.42f));
         }
     }
 

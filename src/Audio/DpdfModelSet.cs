@@ -71,8 +71,8 @@ internal sealed class DpdfModel : IDisposable
     {
         for (int i = 0; i < Hop; i++)
         {
-            spectrum[i] = previous[i] * Window[i] / Size;
-            spectrum[i + Hop] = input[i] * Window[i + Hop] / Size;
+            spectrum[i] = previous[i] * Window[i];
+            spectrum[i + Hop] = input[i] * Window[i + Hop];
         }
         input.CopyTo(previous, 0);
         Fourier.ForwardReal(spectrum, Size, FourierOptions.NoScaling);
@@ -81,7 +81,7 @@ internal sealed class DpdfModel : IDisposable
             outputs[1].GetTensorDataAsSpan<float>().CopyTo(state);
             outputs[0].GetTensorDataAsSpan<float>().CopyTo(spectrum);
         }
-        Fourier.InverseReal(spectrum, Size, FourierOptions.NoScaling);
+        Fourier.InverseReal(spectrum, Size, FourierOptions.AsymmetricScaling);
         for (int i = 0; i < Hop; i++)
         {
             output[i] = overlap[i] + spectrum[i] * Window[i];
