@@ -14,7 +14,7 @@ internal sealed class WasapiMonitorOutput : IAudioMonitorOutput, IDisposable
         {
             using var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
             device = SelectPhysicalOutput(enumerator);
-            mixFormat = device.AudioClient.MixFormat;
+            using (var client = device.AudioClient) mixFormat = client.MixFormat;
             stream = new(mixFormat, allowed);
             playback = new(device, NAudio.CoreAudioApi.AudioClientShareMode.Shared, true, latency);
             startup = new(stream); playback.Init(NAudio.Wave.WaveExtensionMethods.ToWaveProvider(startup));
@@ -70,8 +70,9 @@ internal sealed class WasapiMonitorOutput : IAudioMonitorOutput, IDisposable
             if (disposed || device?.State != NAudio.CoreAudioApi.DeviceState.Active) return false;
             using var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
             using var selected = SelectPhysicalOutput(enumerator);
+            using var client = selected.AudioClient;
             return selected.ID == device.ID &&
-                   mixFormat.Equals(selected.AudioClient.MixFormat);
+                   mixFormat.Equals(client.MixFormat);
         }
     }
     public void Start() { started = false; startup.Reset(); playback!.Play(); startup.WaitForStart();

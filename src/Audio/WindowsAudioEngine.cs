@@ -255,7 +255,8 @@ public sealed class WindowsAudioEngine : IDisposable
             input = new WasapiCapture(source, true, initial.CompatibilityMode ? 100 : 20);
             var inputToMono = new MonoConverter(input.WaveFormat);
             var latency = initial.CompatibilityMode ? 100 : 40;
-            var cableStream = new ElasticOutput(render.AudioClient.MixFormat);
+            WaveFormat mixFormat; using (var client = render.AudioClient) mixFormat = client.MixFormat;
+            var cableStream = new ElasticOutput(mixFormat);
             cable = new WasapiOut(render, AudioClientShareMode.Shared, true, latency);
             cable.Init(cableStream.ToWaveProvider());
             cable.PlaybackStopped += (_, e) => { if (!token.IsCancellationRequested) Fail(e.Exception ?? new IOException("Virtual cable playback stopped unexpectedly.")); };

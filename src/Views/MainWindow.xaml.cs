@@ -164,8 +164,8 @@ public partial class MainWindow : Window
 
         foreach (string language in _model.Languages)
         {
-            string native;
-            try { native = CultureInfo.GetCultureInfo(language).NativeName; }
+            string native; var rightToLeft = false;
+            try { var culture = CultureInfo.GetCultureInfo(language); native = culture.NativeName; rightToLeft = culture.TextInfo.IsRightToLeft; }
             catch (CultureNotFoundException) { native = language; }
 
             var item = new MenuItem
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
                 Header = new TextBlock
                 {
                     Text = native,
-                    FlowDirection = CultureInfo.GetCultureInfo(language).TextInfo.IsRightToLeft
+                    FlowDirection = rightToLeft
                         ? FlowDirection.RightToLeft
                         : FlowDirection.LeftToRight
                 },
