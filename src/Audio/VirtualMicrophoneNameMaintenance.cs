@@ -1,5 +1,3 @@
-using ZenviVel;
-
 namespace ZenviVel.Audio;
 
 internal sealed class VirtualMicrophoneNameMaintenance(Func<long>? clock = null)

@@ -1,4 +1,4 @@
-using ZenviVel;
+using NAudio.CoreAudioApi;
 
 namespace ZenviVel.Audio;
 
@@ -75,10 +75,10 @@ internal static class VirtualMicrophoneNaming
             endpoint.Id == endpointId && endpoint.Direction == "capture" &&
             AudioDeviceDiscovery.IsBaseCable(endpoint)))
             throw new InvalidOperationException("The verified base VB-CABLE route changed before naming. Retry setup.");
-        using var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
+        using var enumerator = new MMDeviceEnumerator();
         using var device = enumerator.GetDevice(endpointId);
-        if (device.DataFlow != NAudio.CoreAudioApi.DataFlow.Capture ||
-            device.State != NAudio.CoreAudioApi.DeviceState.Active ||
+        if (device.DataFlow != DataFlow.Capture ||
+            device.State != DeviceState.Active ||
             !AudioDeviceDiscovery.IsBaseCable(AudioDeviceDiscovery.Describe(device)))
             throw new InvalidOperationException("The recording endpoint changed before naming.");
         WindowsAudioEndpointName.Write(endpointId, name);

@@ -1,10 +1,12 @@
-using ZenviVel;
+using NAudio.CoreAudioApi;
+using NAudio.Wave;
+
 namespace ZenviVel.Audio;
 internal sealed class WasapiMonitorOutput : IAudioMonitorOutput, IDisposable
 {
-    private NAudio.CoreAudioApi.MMDevice? device;
-    private NAudio.Wave.WasapiOut? playback;
-    private readonly ElasticOutput stream; private readonly NAudio.Wave.WaveFormat mixFormat;
+    private MMDevice? device;
+    private WasapiOut? playback;
+    private readonly ElasticOutput stream; private readonly WaveFormat mixFormat;
     private readonly MonitorStartupSignal startup;
     private volatile bool started;
     private bool disposed; private int expectedStops;
@@ -12,12 +14,12 @@ internal sealed class WasapiMonitorOutput : IAudioMonitorOutput, IDisposable
     {
         try
         {
-            using var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
+            using var enumerator = new MMDeviceEnumerator();
             device = SelectPhysicalOutput(enumerator);
             using (var client = device.AudioClient) mixFormat = client.MixFormat;
             stream = new(mixFormat, allowed);
-            playback = new(device, NAudio.CoreAudioApi.AudioClientShareMode.Shared, true, latency);
-            startup = new(stream); playback.Init(NAudio.Wave.WaveExtensionMethods.ToWaveProvider(startup));
+            playback = new(device, AudioClientShareMode.Shared, true, latency);
+            startup = new(stream); playback.Init(startup.ToWaveProvider());
             playback.PlaybackStopped += (_, e) =>
             {
                 if (Volatile.Read(ref disposed)) return;
@@ -35,14 +37,12 @@ internal sealed class WasapiMonitorOutput : IAudioMonitorOutput, IDisposable
         }
         catch { Dispose(); throw; }
     }
-    private static NAudio.CoreAudioApi.MMDevice SelectPhysicalOutput(
-        NAudio.CoreAudioApi.MMDeviceEnumerator enumerator)
+    private static MMDevice SelectPhysicalOutput(MMDeviceEnumerator enumerator)
     {
-        NAudio.CoreAudioApi.MMDevice? device = null;
+        MMDevice? device = null;
         try
         {
-            device = enumerator.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render,
-                NAudio.CoreAudioApi.Role.Multimedia);
+            device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             if (AudioDeviceDiscovery.IsVirtual(AudioDeviceDiscovery.Describe(device)))
             {
                 device.Dispose(); device = null;
@@ -54,8 +54,8 @@ internal sealed class WasapiMonitorOutput : IAudioMonitorOutput, IDisposable
                         "Connect physical headphones or speakers to use Test Mode.");
                 device = enumerator.GetDevice(fallback.Id);
             }
-            if (device.State != NAudio.CoreAudioApi.DeviceState.Active ||
-                device.DataFlow != NAudio.CoreAudioApi.DataFlow.Render ||
+            if (device.State != DeviceState.Active ||
+                device.DataFlow != DataFlow.Render ||
                 AudioDeviceDiscovery.IsVirtual(AudioDeviceDiscovery.Describe(device)))
                 throw new InvalidOperationException(
                     "Connect physical headphones or speakers to use Test Mode.");
@@ -67,8 +67,8 @@ internal sealed class WasapiMonitorOutput : IAudioMonitorOutput, IDisposable
     {
         get
         {
-            if (disposed || device?.State != NAudio.CoreAudioApi.DeviceState.Active) return false;
-            using var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
+            if (disposed || device?.State != DeviceState.Active) return false;
+            using var enumerator = new MMDeviceEnumerator();
             using var selected = SelectPhysicalOutput(enumerator);
             using var client = selected.AudioClient;
             return selected.ID == device.ID &&
@@ -76,12 +76,11 @@ internal sealed class WasapiMonitorOutput : IAudioMonitorOutput, IDisposable
         }
     }
     public void Start() { started = false; startup.Reset(); playback!.Play(); startup.WaitForStart();
-        if (playback.PlaybackState != NAudio.Wave.PlaybackState.Playing)
+        if (playback.PlaybackState != PlaybackState.Playing)
             throw new IOException("Test playback stopped during startup.");
         started = true; }
     public void Stop() { started = false;
-        if (playback?.PlaybackState is NAudio.Wave.PlaybackState.Playing
-            or NAudio.Wave.PlaybackState.Paused)
+        if (playback?.PlaybackState is PlaybackState.Playing or PlaybackState.Paused)
         { Interlocked.Increment(ref expectedStops); playback.Stop(); } stream.Clear(); }
     public void Add(float[] samples) => stream.Add(samples); public void Clear() => stream.Clear();
     public void Dispose()
