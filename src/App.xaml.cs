@@ -223,7 +223,7 @@ public partial class App
     }
 
     public async Task<bool> InstallUpdateAsync(string installer, WindowsUpdateRelease release,
-        System.Threading.CancellationToken token)
+        CancellationToken token)
     {
         if (_quitting || _model == null) return false;
         await _powerTransition.WaitAsync(token);

@@ -163,7 +163,7 @@ public sealed partial class MainViewModel
         JsonException or FormatException or KeyNotFoundException or InvalidOperationException
             => "The update feed is invalid. No update was accepted.",
         CryptographicException => "The update signature or checksum is invalid. No update was installed.",
-        System.ComponentModel.Win32Exception { NativeErrorCode: 1223 }
+        Win32Exception { NativeErrorCode: 1223 }
             => "Update installation was cancelled in Windows.",
         _ => "Update failed: " + error.Message
     };

@@ -28,8 +28,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private AppSettings _settings = SettingsStore.Load();
     private string _displayLanguage = "en";
     private readonly LicenseService _license = new();
-    private readonly System.Windows.Threading.Dispatcher _dispatcher =
-        System.Windows.Application.Current.Dispatcher;
+    private readonly Dispatcher _dispatcher = Application.Current.Dispatcher;
     private readonly SemaphoreSlim _configurationGate = new(1, 1);
     private readonly SemaphoreSlim _deviceProbeGate = new(1, 1);
     private readonly AudioLifecycleGate _audioLifecycle = new();
@@ -385,7 +384,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         Localization.Current.Language = _displayLanguage;
 
         RefreshDevicesCommand = BusyCommand(async () => { await RefreshDevicesAsync(); RequestConfiguration(); });
-        QuitCommand = Command(() => ((App)System.Windows.Application.Current).RequestQuit());
+        QuitCommand = Command(() => ((App)Application.Current).RequestQuit());
         InstallDriverCommand = BusyCommand(() => ManageDriverAsync(false));
         UninstallDriverCommand = BusyCommand(() => ManageDriverAsync(true));
         OpenMicrophoneSettingsCommand = Command(AppServices.OpenMicrophoneSettings);
