@@ -1,4 +1,5 @@
 using ZenviVel.Audio;
+using ZenviVel.Services;
 
 namespace ZenviVel.Tests;
 
@@ -122,6 +123,22 @@ public class AudioModelTests
             seen.Add(calls);
         }
         Assert.Equal(expected, seen);
+    }
+
+    [Theory]
+    [InlineData(true, 0, false)]
+    [InlineData(false, 1, false)]
+    [InlineData(true, 1, true)]
+    [InlineData(false, 0, true)]
+    public async Task NamingClientReadsTheChildResult(bool verified, int exitCode, bool throws)
+    {
+        var json = $$"""{"Status":"ready","Message":"m","DriverAvailable":true,"CaptureName":"ZenviVel","Verified":{{(verified ? "true" : "false")}}}""";
+        var run = MicrophoneNamingClient.RunAsync("/bin/sh", ["-c", $"echo '{json}'; exit {exitCode}"],
+            TimeSpan.FromSeconds(5), CancellationToken.None);
+        if (throws) { await Assert.ThrowsAsync<IOException>(() => run); return; }
+        var result = await run;
+        Assert.Equal(verified, result.Verified);
+        Assert.Equal("ZenviVel", result.CaptureName);
     }
 
     [Fact]

@@ -164,6 +164,18 @@ public class AudioStreamTests
     }
 
     [Fact]
+    public void MeterWindowClampsAndResets()
+    {
+        var meter = new AudioMeterWindow();
+        meter.Add([2f, float.NaN], [0.5f, -0.5f]);
+        var (input, output) = meter.ReadAndReset();
+        Assert.Equal(Math.Sqrt(0.5), input, 6);
+        Assert.Equal(0.5, output, 6);
+        Assert.Equal((0d, 0d), meter.ReadAndReset());
+        Assert.Throws<ArgumentException>(() => meter.Add([0f], []));
+    }
+
+    [Fact]
     public void CaptureQueueRefusesWhenFullAndCompleteEndsReading()
     {
         using var queue = new AudioCaptureQueue();

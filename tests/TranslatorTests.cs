@@ -35,4 +35,13 @@ public class TranslatorTests
             .Where(key => !german.ContainsKey(key));
         Assert.Empty(missing);
     }
+
+    [Theory]
+    [InlineData("ar", "اختر ZenviVel 2.0 الآن", "اختر \u2066ZenviVel 2.0\u2069 الآن")]
+    [InlineData("en", "Select ZenviVel", "Select ZenviVel")]
+    [InlineData("not a culture!", "Select ZenviVel", "Select ZenviVel")]
+    public void BidirectionalTextIsolatesLatinRunsInRightToLeftText(string language, string text, string expected)
+    {
+        Assert.Equal(expected, BidirectionalText.ForDisplay(text, language));
+    }
 }
